@@ -5,6 +5,8 @@ using EnvDTE;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Globalization;
+using Thread = System.Threading.Thread;
+using Process = System.Diagnostics.Process;
 namespace velraZo
 {
 	class velraZo
