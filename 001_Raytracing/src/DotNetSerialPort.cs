@@ -1251,8 +1251,8 @@ namespace IXVITO
 				Init();
 				this.pBaudRate = baudRate;
 				this.pByteSize = byteSize;
-				this.ParityBit = parity;
-				this.StopBit = stopBit;
+				this.pParityBit = parity;
+				this.pStopBit = stopBit;
 				pPortHandle = GetPortHandle();
 			}
 			else
