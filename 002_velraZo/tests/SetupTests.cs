@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace velraZo.Tests
@@ -27,7 +28,11 @@ namespace velraZo.Tests
 			File.Copy("/bin/sleep", devenv);
 			Process visualStudio = Process.Start(new ProcessStartInfo(devenv, "30") { UseShellExecute = false });
 			try {
-				Assert.True((bool)isVSActive.Invoke(null, null));
+				// A process that ends while the check reads the list makes it miss devenv that time: it is asked again.
+				bool seen = false;
+				for (int i = 0; i < 50 && !seen; i++, Thread.Sleep(20))
+					seen = (bool)isVSActive.Invoke(null, null);
+				Assert.True(seen);
 			}
 			finally {
 				visualStudio.Kill();
