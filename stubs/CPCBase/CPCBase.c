@@ -195,12 +195,13 @@ void CPC_Destroy(CPC *h) {
 int CPC_OpenByName(CPC *h, const char *portName, unsigned baudRate, unsigned char byteSize,
 	unsigned char parity, unsigned char stopBits) {
 	const char *dir = getenv("CPCBASE_PORTS");
+	int isPath = strchr(portName, '/') != NULL;
 	char c;
 	int ok;
-	if (h->fd >= 0 || (!strchr(portName, '/') && !dir))
+	if (h->fd >= 0 || (!isPath && !dir))
 		return 0;
 	pthread_mutex_lock(&h->lock);
-	if (strchr(portName, '/'))
+	if (isPath)
 		snprintf(h->path, sizeof(h->path), "%s", portName);
 	else
 		snprintf(h->path, sizeof(h->path), "%s/%s", dir, portName);
@@ -320,13 +321,18 @@ unsigned CPC_GetBytesReceived(CPC *h) {
 	return h->bytesReceived;
 }
 
+/* The CE_* bits of the errors that the device counted between two readings of its counters. */
+static unsigned Errors(const struct serial_icounter_struct *was, const struct serial_icounter_struct *now) {
+	return (now->overrun != was->overrun || now->buf_overrun != was->buf_overrun ? CE_OVERRUN : 0)
+		| (now->parity != was->parity ? CE_RXPARITY : 0) | (now->frame != was->frame ? CE_FRAME : 0);
+}
+
 unsigned CPC_GetErrorStatus(CPC *h) {
 	struct serial_icounter_struct c;
 	unsigned errors = 0;
 	pthread_mutex_lock(&h->lock);
 	if (h->fd >= 0 && ioctl(h->fd, TIOCGICOUNT, &c) == 0) {
-		errors = (c.overrun != h->statusCount.overrun || c.buf_overrun != h->statusCount.buf_overrun ? CE_OVERRUN : 0)
-			| (c.parity != h->statusCount.parity ? CE_RXPARITY : 0) | (c.frame != h->statusCount.frame ? CE_FRAME : 0);
+		errors = Errors(&h->statusCount, &c);
 		h->statusCount = c;
 	}
 	pthread_mutex_unlock(&h->lock);
@@ -358,9 +364,7 @@ unsigned CPC_WaitEventInfinite(CPC *h) {
 				| (changed & TIOCM_CD ? EV_RLSD : 0) | (changed & TIOCM_RI ? EV_RING : 0);
 		}
 		if (ioctl(h->fd, TIOCGICOUNT, &c) == 0) {
-			events |= (c.brk != h->eventCount.brk ? EV_BREAK : 0)
-				| (c.frame != h->eventCount.frame || c.parity != h->eventCount.parity || c.overrun != h->eventCount.overrun
-				|| c.buf_overrun != h->eventCount.buf_overrun ? EV_ERR : 0);
+			events |= (c.brk != h->eventCount.brk ? EV_BREAK : 0) | (Errors(&h->eventCount, &c) ? EV_ERR : 0);
 			h->eventCount = c;
 		}
 		h->waiting = !events;
