@@ -1356,8 +1356,8 @@ namespace IXVITO
 				if (IsOpen) {
 					Close();
 					ListenerThread.Abort();
-					CPC_Destroy(serialPortHandle);					
 				}
+				CPC_Destroy(serialPortHandle);
 				is_disposed = true;
 			}
 		}

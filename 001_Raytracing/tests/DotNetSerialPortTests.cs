@@ -151,5 +151,15 @@ namespace IXVITO.Tests
 			com2.WriteString("xy");
 			Assert.Throws<SerialPortException>(() => com1.Read(4, 200));
 		}
+
+		[Fact]
+		public void DisposeReleasesPortsThatAreNotOpen() {
+			Process self = Process.GetCurrentProcess();
+			long before = self.WorkingSet64;
+			for (int i = 0; i < 10000; i++)
+				new DotNetSerialPort().Dispose();
+			self.Refresh();
+			Assert.InRange(self.WorkingSet64 - before, long.MinValue, 20 << 20);
+		}
 	}
 }

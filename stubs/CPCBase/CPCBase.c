@@ -185,8 +185,13 @@ int CPC_Close(CPC *h) {
 
 void CPC_Destroy(CPC *h) {
 	CPC_Close(h);
-	while (h->waiting)
+	pthread_mutex_lock(&h->lock);
+	while (h->waiting) {
+		pthread_mutex_unlock(&h->lock);
 		usleep(1000);
+		pthread_mutex_lock(&h->lock);
+	}
+	pthread_mutex_unlock(&h->lock);
 	pthread_mutex_destroy(&h->lock);
 	free(h->rq);
 	free(h);
