@@ -9,11 +9,11 @@ using Thread = System.Threading.Thread;
 using Process = System.Diagnostics.Process;
 namespace velraZo
 {
-	class velraZo
+	class Setup
 	{
-		static EnvDTE.DTE dte1;
-		static EnvDTE.ToolBoxTab tab2=null;
-		static EnvDTE.ToolBox box1;
+		static EnvDTE.DTE dte;
+		static EnvDTE.ToolBoxTab tab=null;
+		static EnvDTE.ToolBox toolBox;
 		static string tabName = "Selromex Labs UI";
 
 		[STAThread]
@@ -31,10 +31,10 @@ namespace velraZo
 			{
 				try
 				{
-					if (dte1 != null)
+					if (dte != null)
 					{
-						dte1.Quit();
-						dte1 = null;
+						dte.Quit();
+						dte = null;
 					}
 				}
 				catch
@@ -45,14 +45,14 @@ namespace velraZo
 
 		static void InstallOnVs(string progId, string[] args)
 		{
-			Type dte1type = Type.GetTypeFromProgID(progId);
-			if (dte1type == null)
+			Type dteType = Type.GetTypeFromProgID(progId);
+			if (dteType == null)
 				return;
-			dte1 = (EnvDTE.DTE)Activator.CreateInstance(dte1type);
+			dte = (EnvDTE.DTE)Activator.CreateInstance(dteType);
 			Console.WriteLine("Getting ToolBox...");
 
-			EnvDTE.Window wind = dte1.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
-			box1 = (ToolBox)wind.Object;
+			EnvDTE.Window window = dte.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+			toolBox = (ToolBox)window.Object;
 			try
 			{
 				tabName = args[1];
@@ -64,16 +64,16 @@ namespace velraZo
 			}
 
 			//delete old ToolBox
-			foreach (ToolBoxTab tab1 in box1.ToolBoxTabs)
+			foreach (ToolBoxTab existingTab in toolBox.ToolBoxTabs)
 			{
-				if (string.Compare(tab1.Name, tabName, true, CultureInfo.InvariantCulture) == 0)
+				if (string.Compare(existingTab.Name, tabName, true, CultureInfo.InvariantCulture) == 0)
 				{
-					tab1.Delete();
+					existingTab.Delete();
 					break;
 				}
 			}
 
-			tab2 = box1.ToolBoxTabs.Add(tabName);
+			tab = toolBox.ToolBoxTabs.Add(tabName);
 			if (args.GetLength(0) >= 2)
 			{
 				switch (string.IsInterned(args[0]))
@@ -118,8 +118,8 @@ namespace velraZo
 			{
 				Console.WriteLine("Parameters are -i(install)/-u(uninstall), tab name, assemblies full paths");
 			}
-			dte1.Quit();
-			dte1 = null;
+			dte.Quit();
+			dte = null;
 		}	
 
 		static void AddToToolBox(string assemblyfullpath)
@@ -129,7 +129,7 @@ namespace velraZo
 				FileInfo file = new FileInfo(assemblyfullpath);
 				if (file.Exists)
 				{
-					tab2.ToolBoxItems.Add(tabName, assemblyfullpath, vsToolBoxItemFormat.vsToolBoxItemFormatDotNETComponent);
+					tab.ToolBoxItems.Add(tabName, assemblyfullpath, vsToolBoxItemFormat.vsToolBoxItemFormatDotNETComponent);
 				}
 			}
 			catch (Exception ex)
@@ -142,7 +142,7 @@ namespace velraZo
 		{
 			try
 			{
-				dte1.ExecuteCommand("View.PropertiesWindow", "");
+				dte.ExecuteCommand("View.PropertiesWindow", "");
 			}
 			catch (Exception ex)
 			{
@@ -150,7 +150,7 @@ namespace velraZo
 			}
 			try
 			{
-				tab2.Activate();
+				tab.Activate();
 			}
 			catch (Exception ex)
 			{
@@ -158,7 +158,7 @@ namespace velraZo
 			}
 			try
 			{
-				tab2.ToolBoxItems.Item(1).Select();
+				tab.ToolBoxItems.Item(1).Select();
 			}
 			catch (Exception ex)
 			{
@@ -170,11 +170,11 @@ namespace velraZo
 		{
 			try
 			{
-				foreach (ToolBoxTab tab1 in box1.ToolBoxTabs)
+				foreach (ToolBoxTab existingTab in toolBox.ToolBoxTabs)
 				{
-					if (string.Compare(tab1.Name, tabName, true, CultureInfo.InvariantCulture) == 0)
+					if (string.Compare(existingTab.Name, tabName, true, CultureInfo.InvariantCulture) == 0)
 					{
-						tab1.Delete();
+						existingTab.Delete();
 						break;
 					}
 				}

@@ -22,7 +22,7 @@ namespace velraZo.Tests
 
 		[Fact]
 		public void SeesARunningDevenv() {
-			MethodInfo isVSActive = Type.GetType("velraZo.velraZo, velraZo").GetMethod("IsVSActive", BindingFlags.NonPublic | BindingFlags.Static);
+			MethodInfo isVSActive = Type.GetType("velraZo.Setup, velraZo").GetMethod("IsVSActive", BindingFlags.NonPublic | BindingFlags.Static);
 			string devenv = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "devenv");
 			Directory.CreateDirectory(Path.GetDirectoryName(devenv));
 			File.Copy("/bin/sleep", devenv);
