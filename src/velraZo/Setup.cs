@@ -51,7 +51,7 @@ namespace velraZo
 			dte = (EnvDTE.DTE)Activator.CreateInstance(dteType);
 			Console.WriteLine("Getting ToolBox...");
 
-			EnvDTE.Window window = dte.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+			EnvDTE.Window window = dte.Windows.Item(EnvDTE.Constants.vsWindowKindToolbox);
 			toolBox = (ToolBox)window.Object;
 			try
 			{
@@ -76,7 +76,7 @@ namespace velraZo
 			tab = toolBox.ToolBoxTabs.Add(tabName);
 			if (args.GetLength(0) >= 2)
 			{
-				switch (string.IsInterned(args[0]))
+				switch (args[0])
 				{
 					case "-i":
 						{
@@ -134,7 +134,7 @@ namespace velraZo
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine(ex.Message.ToString());
+				Console.WriteLine(ex.Message);
 			}
 		}
 
@@ -146,7 +146,7 @@ namespace velraZo
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine(ex.Message.ToString());
+				Console.WriteLine(ex.Message);
 			}
 			try
 			{
@@ -154,7 +154,7 @@ namespace velraZo
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine(ex.Message.ToString());
+				Console.WriteLine(ex.Message);
 			}
 			try
 			{
@@ -162,7 +162,7 @@ namespace velraZo
 			}
 			catch (Exception ex)
 			{
-				Console.WriteLine(ex.Message.ToString());
+				Console.WriteLine(ex.Message);
 			}		
 		}
 
