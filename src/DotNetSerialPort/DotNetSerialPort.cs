@@ -989,8 +989,7 @@ namespace IXVITO
 			if(size != 0) {
 				IntPtr ptData = Marshal.AllocHGlobal(size);
 				retValue = CPC_Read(serialPortHandle, ptData, size, 0);
-				byte[] dataByte;		
-				dataByte = new byte[size];
+				byte[] dataByte = new byte[size];
 				Marshal.Copy(ptData, dataByte, 0, size);	
 				Marshal.FreeHGlobal(ptData);		
 				if (!retValue) 
